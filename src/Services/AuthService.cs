@@ -36,7 +36,7 @@ namespace DorveRia.Services
         }
 
         /// <summary>Sends the email code to complete registration. Returns (token, credits).</summary>
-        public static async Task<(string token, int credits)> Verify(string email, string code)
+        public static async Task<(string jwt, int credits)> Verify(string email, string code)
         {
             var body    = new JObject { ["email"] = email, ["code"] = code };
             var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
@@ -65,7 +65,7 @@ namespace DorveRia.Services
             }
         }
 
-        public static async Task<(string token, int credits)> Login(string email, string password)
+        public static async Task<(string jwt, int credits)> Login(string email, string password)
         {
             var body    = new JObject { ["email"] = email, ["password"] = password };
             var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");

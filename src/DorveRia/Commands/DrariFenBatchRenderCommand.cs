@@ -57,7 +57,7 @@ namespace DorveRia.Commands
                     return Result.Failure;
                 }
 
-                var dialog = new RenderDialog(allowTopView: false);
+                var dialog = new RenderDialog(isRework: false);
                 if (dialog.ShowDialog() != true)
                     return Result.Cancel;
 

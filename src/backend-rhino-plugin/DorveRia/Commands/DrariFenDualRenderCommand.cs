@@ -60,7 +60,7 @@ namespace DorveRia.Commands
                 string jwt = ConfigManager.GetJwtToken();
 
                 // isDual=false: user types a plain prompt; no A+B template guidance.
-                var renderDialog = new RenderDialog(isDual: false);
+                var renderDialog = new RenderDialog(isRework: false);
                 if (renderDialog.ShowDialog() != true) return Result.Cancel;
                 string userPrompt = renderDialog.Prompt;
                 bool openWhenDone = renderDialog.OpenWhenDone;

@@ -52,7 +52,7 @@ namespace DorveRia.Commands
 
                 var jwt = ConfigManager.GetJwtToken();
                 // isDual=false: single-view, no env-lock guidance
-                var renderDialog = new RenderDialog(isDual: false);
+                var renderDialog = new RenderDialog(isRework: false);
                 if (renderDialog.ShowDialog() != true)
                     return Result.Cancel;
                 var userPrompt = renderDialog.Prompt;
