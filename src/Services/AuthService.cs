@@ -22,7 +22,7 @@ namespace DorveRia.Services
         {
             var body    = new JObject { ["email"] = email, ["password"] = password };
             var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
-            var response = await _client.PostAsync("https://render-api.example/auth/register", content);
+            var response = await _client.PostAsync(Config.ConfigManager.BackendUrl + "/auth/register", content);
             var json     = JObject.Parse(await response.Content.ReadAsStringAsync());
 
             if (!response.IsSuccessStatusCode)
@@ -40,7 +40,7 @@ namespace DorveRia.Services
         {
             var body    = new JObject { ["email"] = email, ["code"] = code };
             var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
-            var response = await _client.PostAsync("https://render-api.example/auth/verify", content);
+            var response = await _client.PostAsync(Config.ConfigManager.BackendUrl + "/auth/verify", content);
             var json     = JObject.Parse(await response.Content.ReadAsStringAsync());
 
             if (!response.IsSuccessStatusCode)
@@ -56,7 +56,7 @@ namespace DorveRia.Services
         {
             var body    = new JObject { ["email"] = email };
             var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
-            var response = await _client.PostAsync("https://render-api.example/auth/resend-verification", content);
+            var response = await _client.PostAsync(Config.ConfigManager.BackendUrl + "/auth/resend-verification", content);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -70,7 +70,7 @@ namespace DorveRia.Services
             var body    = new JObject { ["email"] = email, ["password"] = password };
             var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
 
-            var response = await _client.PostAsync("https://render-api.example/auth/login", content);
+            var response = await _client.PostAsync(Config.ConfigManager.BackendUrl + "/auth/login", content);
             var json     = JObject.Parse(await response.Content.ReadAsStringAsync());
 
             if (!response.IsSuccessStatusCode)
@@ -89,7 +89,7 @@ namespace DorveRia.Services
         /// <summary>Poll the server for a Google auth result using the session ID.</summary>
         public static async Task<GoogleAuthResult> PollGoogleAuth(string sessionId)
         {
-            var response = await _client.GetAsync($"https://render-api.example/auth/google/poll?session={sessionId}");
+            var response = await _client.GetAsync($"{Config.ConfigManager.BackendUrl}/auth/google/poll?session={sessionId}");
             var json     = JObject.Parse(await response.Content.ReadAsStringAsync());
 
             bool pending = json["pending"]?.Value<bool>() ?? false;

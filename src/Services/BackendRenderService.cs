@@ -38,7 +38,7 @@ namespace DorveRia.Services
                 imgContent.Headers.ContentType = new MediaTypeHeaderValue("image/png");
                 form.Add(imgContent, "image", "source.png");
 
-                var request = new HttpRequestMessage(HttpMethod.Post, "https://render-api.example/render");
+                var request = new HttpRequestMessage(HttpMethod.Post, Config.ConfigManager.BackendUrl + "/render");
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", jwt);
                 request.Content = form;
 
@@ -104,7 +104,7 @@ namespace DorveRia.Services
                 imgB.Headers.ContentType = new MediaTypeHeaderValue("image/png");
                 form.Add(imgB, "imageB", "viewB.png");
 
-                var request = new HttpRequestMessage(HttpMethod.Post, "https://render-api.example/render/dual");
+                var request = new HttpRequestMessage(HttpMethod.Post, Config.ConfigManager.BackendUrl + "/render/dual");
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", jwt);
                 request.Content = form;
 
@@ -204,7 +204,7 @@ namespace DorveRia.Services
 
         public static async Task<int> GetCredits(string jwt)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, "https://render-api.example/credits");
+            var request = new HttpRequestMessage(HttpMethod.Get, Config.ConfigManager.BackendUrl + "/credits");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", jwt);
 
             var response = await _client.SendAsync(request);
@@ -221,7 +221,7 @@ namespace DorveRia.Services
 
         public static async Task<(string version, string downloadUrl)> CheckVersion()
         {
-            var response = await _client.GetAsync("https://render-api.example/version");
+            var response = await _client.GetAsync(Config.ConfigManager.BackendUrl + "/version");
             var json     = JObject.Parse(await response.Content.ReadAsStringAsync());
             return (json["version"]?.ToString(), json["downloadUrl"]?.ToString());
         }
@@ -231,7 +231,7 @@ namespace DorveRia.Services
             var body    = new JObject { ["pack"] = pack };
             var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
 
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://render-api.example/stripe/checkout-session");
+            var request = new HttpRequestMessage(HttpMethod.Post, Config.ConfigManager.BackendUrl + "/stripe/checkout-session");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", jwt);
             request.Content = content;
 

@@ -13,7 +13,7 @@ namespace DorveRia.Config
         private static readonly string ConfigDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DrariFen");
         private static readonly string ConfigPath = Path.Combine(ConfigDir, "config.json");
         private static readonly object _configLock = new object();
-        public const string BackendUrl = "https://render-backend.example";
+        public static readonly string BackendUrl = Environment.GetEnvironmentVariable("DRARIFEN_BACKEND_URL") ?? "https://render-api.example";
 
         private static Dictionary<string, string> _cachedConfig;
         private static DateTime _lastExternalWriteUtc = DateTime.MinValue;
