@@ -16,7 +16,7 @@ namespace DorveRia.Commands
         public override string EnglishName => "DrariFenRender";
 
         // ── File logger ───────────────────────────────────────────────────────
-        private static void Log(string msg)
+        internal static void Log(string msg)
         {
             try
             {
@@ -234,7 +234,7 @@ namespace DorveRia.Commands
         /// Generates a unique filename by checking for existing files and appending
         /// a number if needed. Example: "Perspective_001.png", then "Perspective_002.png", etc.
         /// </summary>
-        private static string GetUniqueFileName(string folder, string viewName)
+        internal static string GetUniqueFileName(string folder, string viewName)
         {
             string baseName = string.Join("_", viewName.Split(Path.GetInvalidFileNameChars()));
             string fileName = $"{baseName}_001.png";
