@@ -36,6 +36,7 @@ namespace Rhino.UI
                 control = (Eto.Forms.Control)Activator.CreateInstance(panel.type, RhinoDoc.ActiveDoc.RuntimeSerialNumber);
                 Opened[panelId] = control;
             }
+            control.Visible = true;
             MainWindow.Current.Dock(panel.caption, panel.icon, control.ControlObject);
         }
 
