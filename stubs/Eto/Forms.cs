@@ -94,7 +94,7 @@ namespace Eto.Forms
 
     public class Button : TextControl
     {
-        public Button() : this(new WF.Button())
+        public Button() : this(new WF.Button { BackColor = System.Drawing.SystemColors.Control })
         {
         }
 
