@@ -16,7 +16,6 @@ namespace Eto.Drawing
     {
         None,
         Bold,
-        Italic,
     }
 
     public class FontFamily
@@ -38,8 +37,7 @@ namespace Eto.Drawing
     {
         public Font(FontFamily family, float size, FontStyle style = FontStyle.None)
         {
-            var native = style == FontStyle.Bold ? System.Drawing.FontStyle.Bold
-                : style == FontStyle.Italic ? System.Drawing.FontStyle.Italic : System.Drawing.FontStyle.Regular;
+            var native = style == FontStyle.Bold ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular;
             ControlObject = new System.Drawing.Font(family.ControlObject, size, native);
         }
 

@@ -17,8 +17,6 @@ namespace Eto.Forms
     public enum TextAlignment
     {
         Left,
-        Center,
-        Right,
     }
 
     public class Control
@@ -86,9 +84,7 @@ namespace Eto.Forms
 
         public TextAlignment TextAlignment
         {
-            set => ((WF.Label)ControlObject).TextAlign = value == TextAlignment.Left
-                ? System.Drawing.ContentAlignment.MiddleLeft
-                : value == TextAlignment.Right ? System.Drawing.ContentAlignment.MiddleRight : System.Drawing.ContentAlignment.MiddleCenter;
+            set => ((WF.Label)ControlObject).TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
         }
     }
 

@@ -83,14 +83,12 @@ namespace Rhino.Commands
     {
         Success,
         Cancel,
-        Nothing,
         Failure,
     }
 
     public enum RunMode
     {
         Interactive,
-        Scripted,
     }
 
     public abstract class Command
@@ -112,7 +110,6 @@ namespace Rhino.PlugIns
     {
         Success,
         ErrorShowDialog,
-        ErrorNoDialog,
     }
 
     public abstract class PlugIn

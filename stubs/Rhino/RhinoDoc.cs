@@ -96,8 +96,6 @@ namespace Rhino.DocObjects
 {
     public enum ObjectType
     {
-        None,
-        Point,
         Curve,
         Surface,
         Brep,
@@ -113,7 +111,6 @@ namespace Rhino.DocObjects
     {
         MaterialFromLayer,
         MaterialFromObject,
-        MaterialFromParent,
     }
 
     public class Material
