@@ -6,6 +6,7 @@ using DorveRia.Config;
 using DorveRia.Services;
 using Rhino;
 using Xunit;
+using static DorveRia.Tests.HostFixture;
 
 namespace DorveRia.Tests
 {
@@ -111,10 +112,14 @@ namespace DorveRia.Tests
             ConfigManager.AuthChanged += signal;
             try
             {
-                File.WriteAllText(ConfigPath, File.ReadAllText(ConfigPath).Replace("before@", "after@"));
-
+                // An editor that empties the file, is read in between, then writes it.
+                string edited = File.ReadAllText(ConfigPath).Replace("before@", "after@");
+                File.WriteAllText(ConfigPath, "");
                 Assert.True(raised.Wait(TimeSpan.FromSeconds(10)));
-                Assert.Equal("after@example.com", ConfigManager.GetUserEmail());
+                Assert.Null(ConfigManager.GetUserEmail());
+                File.WriteAllText(ConfigPath, edited);
+
+                Assert.True(WaitUntil(() => ConfigManager.GetUserEmail() == "after@example.com"));
             }
             finally
             {

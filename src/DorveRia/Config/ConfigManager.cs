@@ -51,12 +51,11 @@ namespace DorveRia.Config
         private static void OnConfigFileChanged(object sender, FileSystemEventArgs e)
         {
             var now = DateTime.UtcNow;
-            if ((now - _lastExternalWriteUtc).TotalMilliseconds < 250) return;
-            _lastExternalWriteUtc = now;
-
             if ((now - _lastSelfWriteUtc).TotalMilliseconds < 1500) return;
 
             lock (_configLock) { _cachedConfig = null; }
+            if ((now - _lastExternalWriteUtc).TotalMilliseconds < 250) return;
+            _lastExternalWriteUtc = now;
             RaiseAuthChanged();
         }
 
