@@ -113,6 +113,13 @@ namespace DorveRia.Tests
             Assert.False(ConfigManager.IsLoggedIn());
             Assert.True(WaitUntil(() => labels().SequenceEqual(new[] { "// credits: --", "// not signed in" })));
             Assert.True(Ui(() => FindNative<WF.Button>(DockedPanel(), b => b.Text == "SIGN IN").Visible));
+
+            // Signing in or out at the same credit count still switches the credits label.
+            ConfigManager.SaveJwtToken("token-without-credits");
+            ConfigManager.SaveCachedCredits(0);
+            Assert.True(WaitUntil(() => labels()[0] == "// credits: 0"));
+            ConfigManager.ClearAuth();
+            Assert.True(WaitUntil(() => labels()[0] == "// credits: --"));
         }
     }
 }

@@ -200,7 +200,7 @@ namespace DorveRia.UI
                     _lastEmail = email;
                     _emailLabel.Text = string.IsNullOrEmpty(email) ? "// not signed in" : "// " + email;
                 }
-                if (credits != _lastCredits)
+                if (credits != _lastCredits || _lastLoggedIn != loggedIn)
                 {
                     _lastCredits = credits;
                     _creditsLabel.Text = loggedIn ? $"// credits: {credits}" : "// credits: --";
