@@ -116,10 +116,10 @@ namespace DorveRia.Commands
                             progress.UpdateProgress(pct, $"Rendering {completed + 1}/{total}: {job.ViewName}...");
 
                             var imgBytes = File.ReadAllBytes(job.ImagePath);
-                            byte[] resultBytes = await BackendRenderService.RenderImage(jwt, imgBytes, userPrompt, job.ViewContext, provider);
+                            byte[] resultBytes = await BackendRenderService.RenderImage(jwt, imgBytes, userPrompt, job.ViewContext, provider, progress.CancellationToken);
 
                             string safeName = string.Join("_", job.ViewName.Split(Path.GetInvalidFileNameChars()));
-                            string outPath = System.IO.Path.Combine(dateFolder, $"{safeName}_{completed + 1:D3}.png");
+                            string outPath = System.IO.Path.Combine(dateFolder, DrariFenRenderCommand.GetUniqueFileName(dateFolder, safeName));
                             File.WriteAllBytes(outPath, resultBytes);
                             savedFiles.Add(outPath);
 
