@@ -176,7 +176,7 @@ namespace DorveRia.Commands
                             }
                         }));
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (progress.IsCancelled)
                     {
                         Log("Render cancelled by user");
                         progress.CloseWindow();

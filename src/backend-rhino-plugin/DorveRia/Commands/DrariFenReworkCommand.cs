@@ -88,7 +88,7 @@ namespace DorveRia.Commands
                             }
                         }));
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (progress.IsCancelled)
                     {
                         progress.CloseWindow();
                         RhinoApp.InvokeOnUiThread(new Action(() => RhinoApp.WriteLine("DrariFen: render cancelled.")));
