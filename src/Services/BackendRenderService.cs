@@ -214,6 +214,8 @@ namespace DorveRia.Services
 
             string responseText = await response.Content.ReadAsStringAsync();
             var json = JObject.Parse(responseText);
+            if (!response.IsSuccessStatusCode)
+                throw new Exception(json["error"]?.ToString() ?? $"Server error ({response.StatusCode})");
             int credits = json["credits"]?.Value<int>() ?? 0;
             Config.ConfigManager.SaveCachedCredits(credits);
             return credits;
