@@ -12,7 +12,7 @@ namespace DorveRia.Commands
     /// DrariFenDiag — diagnostic command that dumps everything we need to know
     /// about why the panel isn't appearing: assembly path, Rhino version,
     /// menu install state, panel registration, and finally opens the panel.
-    /// Writes to %TEMP%\FormAI-diag.log AND echoes to the Rhino command history.
+    /// Writes to %TEMP%\DrariFen-diag.log AND echoes to the Rhino command history.
     /// </summary>
     public class DrariFenDiagCommand : Command
     {

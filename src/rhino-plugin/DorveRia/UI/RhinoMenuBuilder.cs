@@ -16,7 +16,7 @@ namespace DorveRia.UI
     ///      host so we stop retrying.
     ///   3. Reassigns the Menu property at the end so the Eto host rebuilds its
     ///      menu control.
-    ///   4. Logs everything to %TEMP%\FormAI-load.log.
+    ///   4. Logs everything to %TEMP%\DrariFen-load.log.
     /// </summary>
     internal static class RhinoMenuBuilder
     {
