@@ -88,7 +88,7 @@ namespace DorveRia.Services
             byte[] imageA, byte[] imageB,
             string prompt,
             string contextA = null, string contextB = null,
-            Action<string> onStatus = null)
+            Action<string> onStatus = null, CancellationToken cancellationToken = default)
         {
             using (var form = new MultipartFormDataContent())
             {
@@ -110,7 +110,7 @@ namespace DorveRia.Services
 
                 onStatus?.Invoke("Sending to server...");
 
-                var response = await _client.SendAsync(request);
+                var response = await _client.SendAsync(request, cancellationToken);
                 string responseText = await response.Content.ReadAsStringAsync();
 
                 if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)

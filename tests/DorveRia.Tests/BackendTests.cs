@@ -79,6 +79,8 @@ namespace DorveRia.Tests
         public async Task DualRender_ReturnsBothImages_ForTwoCredits()
         {
             var (_, token) = _host.SignUp(2);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => BackendRenderService.RenderDual(
+                token, new byte[] { 1 }, new byte[] { 2 }, "p", cancellationToken: new System.Threading.CancellationToken(true)));
             var (a, b) = await BackendRenderService.RenderDual(token, new byte[] { 1, 2 }, new byte[] { 3 }, "photoreal", "A", "B");
 
             Assert.Equal(new byte[] { 1, 2 }, a);

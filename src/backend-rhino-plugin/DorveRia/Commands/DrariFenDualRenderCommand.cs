@@ -125,7 +125,7 @@ namespace DorveRia.Commands
 
                         var (bytesA, bytesB) = await BackendRenderService.RenderDual(
                             jwt, imageBytesA, imageBytesB, userPrompt, contextA, contextB,
-                            status => progress.UpdateProgress(currentProgress, status));
+                            status => progress.UpdateProgress(currentProgress, status), progress.CancellationToken);
 
                         progressTimer.Dispose();
                         progress.UpdateProgress(88, "Saving images...");
