@@ -112,12 +112,12 @@ namespace DorveRia.Commands
                             if (progress.IsCancelled) return;  // Skip updates once cancelled
                             try
                             {
-                                int targetProgress = (int)progress.Dispatcher.Invoke(() =>
+                                int currentProgress = (int)progress.Dispatcher.Invoke(() =>
                                     progress.ProgressBar.Value);
                                 // Gradually increase progress while waiting, but never jump to complete
-                                if (targetProgress < 85)
+                                if (currentProgress < 85)
                                 {
-                                    progress.UpdateProgress(targetProgress + 1, "Generating render...");
+                                    progress.UpdateProgress(currentProgress + 1, "Generating render...");
                                 }
                             }
                             catch { }

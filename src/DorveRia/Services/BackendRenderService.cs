@@ -57,9 +57,9 @@ namespace DorveRia.Services
 
                 if (response.StatusCode == System.Net.HttpStatusCode.PaymentRequired)
                 {
-                    var nobody  = JObject.Parse(responseText);
-                    int neededC2 = nobody["credits"]?.Value<int>() ?? 0;
-                    throw new InsufficientCreditsException(neededC2);
+                    var nb      = JObject.Parse(responseText);
+                    int credits = nb["credits"]?.Value<int>() ?? 0;
+                    throw new InsufficientCreditsException(credits);
                 }
 
                 if (!response.IsSuccessStatusCode)
@@ -119,8 +119,8 @@ namespace DorveRia.Services
                 if (response.StatusCode == System.Net.HttpStatusCode.PaymentRequired)
                 {
                     var nb         = JObject.Parse(responseText);
-                    int needed     = nb["credits"]?.Value<int>() ?? 0;
-                    throw new InsufficientCreditsException(needed);
+                    int credits    = nb["credits"]?.Value<int>() ?? 0;
+                    throw new InsufficientCreditsException(credits);
                 }
 
                 if (!response.IsSuccessStatusCode)
