@@ -70,7 +70,7 @@ namespace DorveRia.Commands
                 {
                     try
                     {
-                        string imagePath = ViewCaptureService.CaptureView(view, 1024);
+                        string imagePath = ViewCaptureService.CaptureView(view, ViewCaptureService.DefaultPixelSize);
                         string viewContext = null;
                         try { viewContext = ViewDataExtractorService.ExtractViewContext(doc, view); } catch { }
 

@@ -75,9 +75,9 @@ namespace DorveRia.Commands
                 string imagePathB;
                 try
                 {
-                    imagePathA = ViewCaptureService.CaptureView(viewA, 1024);
+                    imagePathA = ViewCaptureService.CaptureView(viewA, ViewCaptureService.DefaultPixelSize);
                     progress.UpdateProgress(10, "Captured " + viewA.ActiveViewport?.Name);
-                    imagePathB = ViewCaptureService.CaptureView(viewB, 1024);
+                    imagePathB = ViewCaptureService.CaptureView(viewB, ViewCaptureService.DefaultPixelSize);
                     progress.UpdateProgress(15, "Captured " + viewB.ActiveViewport?.Name);
                 }
                 catch (Exception ex)

@@ -70,7 +70,7 @@ namespace DorveRia.Commands
                 string exportedImagePath;
                 try
                 {
-                    exportedImagePath = ViewCaptureService.CaptureView(activeView, 1024);
+                    exportedImagePath = ViewCaptureService.CaptureView(activeView, ViewCaptureService.DefaultPixelSize);
                     Log("View captured: " + exportedImagePath);
                     progress.UpdateProgress(15, "View captured.");
                 }
